@@ -38,6 +38,8 @@ namespace ODESolvers
         {
             Initialize();
             DescriptionLocation = region.DescriptionLocation;
+            Fixed = region.Fixed;
+            Adaptive = region.Adaptive;
         }
 
         private void Initialize()
@@ -121,8 +123,8 @@ namespace ODESolvers
             // The independent variable is the first argument of the first function, for example t
             // in y(t).
             Entry arg = funcs[0].Items[0];
-            // Argument 1 of odesolve is the initial value; argument 2, when present, is the step
-            // count and defaults to 1000.
+            // Argument 1 of odesolve is t1, where the solution ends; argument 2, when present, is the
+            // step count and defaults to 1000.
             Entry init = func.Items[1];
 
             Entry N_str = func.Items.Length > 2 ? func.Items[2] : new Entry("1000");
@@ -133,18 +135,65 @@ namespace ODESolvers
 
             Term diff = new Term(SMath.Manager.Functions.Diff, TermType.Function, 2);
             Term xy = new Term(SMath.Manager.Functions.Diff, TermType.Function, 3);
-            Entry derivatives = new Entry(":", TermType.Operator, new Entry[] { new Entry("D(x,y)"), new Entry("") });
+            // Each equation diff(f(t), t) = expr gives the derivative of f, and f(t0) = v its value at
+            // t0, where the solution starts.
+            Entry[] rates = new Entry[N], values = new Entry[N];
+            Entry start = null;
+            foreach (Entry equation in GetEquations().Where(e => e.Text == "=" && e.ArgsCount == 2))
+            {
+                Entry left = equation.Items[0];
+                int j = left.Text == diff.Text && left.ArgsCount == diff.ArgsCount && left.Items[1].Equals(arg)
+                    ? funcs.IndexOf(left.Items[0]) : -1;
+                if (j >= 0)
+                    rates[j] = equation.Items[1];
+                j = funcs.FindIndex(f => f.Text == left.Text && f.ArgsCount == left.ArgsCount && !f.Equals(left));
+                if (j >= 0)
+                {
+                    values[j] = equation.Items[1];
+                    start = left.Items[0];
+                }
+            }
+            for (int j = 0; j < N; j++)
+                if (rates[j] == null || values[j] == null)
+                    throw new Exception($"{funcs[j]} - derivative or initial value not found");
+
+            // The system D(t, X) gives the derivatives, each f_j(t) read as the j-th element of X; it
+            // has names of its own, so that no definition of the worksheet is replaced.
+            Entry X = new Entry("odesolve.X");
+            Entry Column(IEnumerable<Entry> items) => new Entry(SMath.Manager.Functions.Mat, TermType.Function,
+                items.Concat(new[] { new Entry(N.ToString()), new Entry("1") }).ToArray());
+            Entry derivatives = new Entry(":", TermType.Multiple, new Entry[] {
+                new Entry("odesolve.D", TermType.Function, arg, X), Column(rates.Select(r => Substitute(r, funcs, X))) });
+
+            // Y is defined in the context, which shares its definitions with the worksheet's store.
+            void Solve(IFunction solver)
+            {
+                Entry result = null;
+                solver.TryEvaluateExpression(new Entry(solver.Info.Text, TermType.Function,
+                    Column(values), start, init, N_str, derivatives), context, ref result);
+                Computation.Preprocessing(new Entry(":", TermType.Operator, expr, result), context);
+            }
 
             if (Fixed)
             {
                 var rk = new ODESolvers.Functions.rkfixed(5);
+                Solve(rk);
                 return;
             }
 
             if (Adaptive)
             {
                 var r = new ODESolvers.Functions.Rkadapt(5);
+                Solve(r);
             }
+        }
+
+        static Entry Substitute(Entry entry, List<Entry> funcs, Entry X)
+        {
+            int j = funcs.IndexOf(entry);
+            return j >= 0
+                ? new Entry(SMath.Manager.Functions.El, TermType.Function, X, new Entry((j + 1).ToString()))
+                : new Entry(entry.Text, entry.Type, entry.Items.Select(e => Substitute(e, funcs, X)).ToArray());
         }
 
         void ParseOperand(Entry entry, Store context)
