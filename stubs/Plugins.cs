@@ -51,7 +51,6 @@ namespace SMath.Manager
     public interface IPluginCustomRegion : IDisposable
     {
         string TagName { get; }
-        Type RegionType { get; }
         RegionBase CreateNew(SessionProfile sessionProfile);
         MenuButton[] GetContextMenuItems(MenuContext context);
         MenuButton[] GetMenuItems(SessionProfile sessionProfile);
