@@ -68,6 +68,15 @@ public class FunctionTests
     }
 
     [Theory]
+    [InlineData("rkfixed")]
+    [InlineData("Rkadapt")]
+    public void TakesASystemThatReturnsANumber(string function)
+    {
+        TNumber[,] table = Call(function + "(mat(1,1,1),0,1,10,D(t,x):2*t)");
+        Assert.Equal(2, table[10, 1].obj.ToDouble(), 1e-6);
+    }
+
+    [Theory]
     [InlineData("rkfixed(mat(1,1,1),0,1,10,F)", "F not defined.")]
     [InlineData("rkfixed(mat(1,1,1),0,1,10,G)", "G(t) - required form is D(t,x[,...]).")]
     [InlineData("rkfixed(mat(1,1,2,1),0,1,10,D)", "ics size not equal the system size.")]

@@ -283,7 +283,7 @@ namespace ODESolvers
             System.Drawing.Drawing2D.SmoothingMode prev = graphic.SmoothingMode;
             graphic.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
             PointF initp = e.ClipRectangle.Location;
-            Pen b = new Pen(Color.Black, 1f);
+            Pen b = Pens.Black;
 
             // Draws a left bracket: a vertical line of the canvas height with 5-pixel ticks at the
             // top and bottom.
@@ -299,7 +299,7 @@ namespace ODESolvers
             {
                 float x = e.ClipRectangle.Left + (float)canv.Size.Width - 4f;
                 float y = e.ClipRectangle.Top;
-                graphic.FillRectangle (new SolidBrush(Color.Black), new RectangleF(new PointF(x, y), new Size(6, 6)));
+                graphic.FillRectangle (Brushes.Black, new RectangleF(new PointF(x, y), new Size(6, 6)));
             }
             graphic.SmoothingMode = prev;
             

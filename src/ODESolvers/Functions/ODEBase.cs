@@ -34,9 +34,11 @@ namespace ODESolvers.Functions
 
                 
                 double[] i_res = new double[paramm.N];
-                // The result must be a matrix with at least N rows, even for one equation, or the
-                // cast or indexing fails.
-                TMatrix arg1 = (TMatrix)Computation.NumericCalculation(system, store);
+                // A matrix result gives its first N rows; a number is the one equation's value.
+                TNumber res = Computation.NumericCalculation(system, store);
+                if (!(res.obj is TMatrix))
+                    return new[] { res.obj.ToDouble() };
+                TMatrix arg1 = (TMatrix)res;
                 for (int j = 0; j < paramm.N; j++)
                     i_res[j] = arg1.unit[j, 0].obj.ToDouble();
                 return i_res;

@@ -83,7 +83,7 @@ namespace ODESolvers.Functions
             sysfunc.Items[1] = init;
             TNumber ode = Computation.NumericCalculation(sysfunc, context);
             bool isMatrix = ode.obj is TMatrix;
-            int size = ((TMatrix)ode).unit.GetLength(0);
+            int size = isMatrix ? ((TMatrix)ode).unit.GetLength(0) : 1;
             if (N != size)
             {
                 throw new Exception("ics size not equal the system size.");
