@@ -44,9 +44,9 @@ namespace ODESolvers.Functions
             // C1..C6 give the solution kept in Y, and DCi are the differences between those
             // weights and the second set, so Te is the local error estimate without forming the
             // second solution.
-            const double C5A1 = 0.029495804398148147,
-                C5A3 = 0.341796875, C5A4 = 0.041594328703703706,
-                C5A5 = 0.40034541377314814, C5A6 = 0.061767578125,
+            const double A61 = 0.029495804398148147,
+                A62 = 0.341796875, A63 = 0.041594328703703706,
+                A64 = 0.40034541377314814, A65 = 0.061767578125,
                 C1 = 0.09788359788359788, C3 = 0.4025764895330113,
                 C4 = 0.21043771043771045, C6 = 0.2891022021456804,
                 DC5 = -0.019321986607142856,
@@ -67,12 +67,11 @@ namespace ODESolvers.Functions
             double[] F6 = new double[N];
             double[] Te = new double[N];
             double h;
-            // hmin keeps each weight W positive, so the error ratio never divides by zero when y
-            // and its derivative are both zero.
-            double hmin = 1.0e-30;
-            // Caps the number of accepted steps per call; it is compared against the int loop
-            // counter as a double.
-            double hMAX = 10000.0;
+            // minWeight keeps each weight W positive, so the error ratio never divides by zero when
+            // y and its derivative are both zero.
+            double minWeight = 1.0e-30;
+            // Caps the number of accepted steps per call.
+            int maxSteps = 10000;
             int k;
 
             double X0 = x;
@@ -80,7 +79,7 @@ namespace ODESolvers.Functions
             // bounds later retries.
             double h1 = (xend - X0) / 2.0;
             h = h1;
-            for (k = 0; k < hMAX; k++)
+            for (k = 0; k < maxSteps; k++)
             {
                 // The product is positive only when x+h lies outside the span from X0 to xend, so
                 // the step is clipped to land exactly on xend in either integration direction.
@@ -90,13 +89,12 @@ namespace ODESolvers.Functions
                 }
                 F1 = ODEBase.Functions(x, y, solveContext);
 
-                int size = solveContext.N;
-                for (int i = 0; i < size; i++)
+                for (int i = 0; i < N; i++)
                 {
                     // Per-component scale for the error test: mixes the size of y with the
                     // expected change over the step, giving a relative tolerance that degrades
                     // gracefully to absolute near zero.
-                    W[i] = Math.Abs(y[i]) + Math.Abs(F1[i]) * Math.Abs(h) + hmin;
+                    W[i] = Math.Abs(y[i]) + Math.Abs(F1[i]) * Math.Abs(h) + minWeight;
                 }
                 bool accepted = false;
                 do
@@ -134,9 +132,9 @@ namespace ODESolvers.Functions
                     i = 0;
                     while (i < N)
                     {
-                        F[i] = y[i] + h * (C5A1 * F1[i] + C5A3 * F2[i]
-                                              + C5A4 * F3[i] + C5A5 * F4[i]
-                                              + C5A6 * F5[i]);
+                        F[i] = y[i] + h * (A61 * F1[i] + A62 * F2[i]
+                                              + A63 * F3[i] + A64 * F4[i]
+                                              + A65 * F5[i]);
                         i++;
                     }
                     F6 = ODEBase.Functions(x + R6 * h, F, solveContext);
