@@ -13,17 +13,17 @@ namespace ODESolvers.Functions
         /// </summary>
         public static double[] Functions(double t, double[] x, object obj)
         {
-            SolveContext paramm = ((SolveContext)obj);
-            Store store = paramm.store;
-            Entry system = paramm.system;
+            SolveContext solveContext = (SolveContext)obj;
+            Store store = solveContext.store;
+            Entry system = solveContext.system;
             // Overwrites the shared system entry in place, so calls must not run at the same time.
             system.Items[0] = Entry.Create(new TDouble(t).ToTerms());
             // The state is passed as an N by 1 column when isMatrix is set, otherwise as the
             // scalar x[0].
-            if (paramm.isMatrix)
+            if (solveContext.isMatrix)
             {
-                TMatrix arg = new TMatrix(new TNumber[paramm.N, 1]);
-                for (int i = 0; i < paramm.N; i++)
+                TMatrix arg = new TMatrix(new TNumber[solveContext.N, 1]);
+                for (int i = 0; i < solveContext.N; i++)
                     arg.unit.SetValue(new TNumber(x[i], 1.0), new long[] { i, 0 });
                 system.Items[1] = Entry.Create(arg.ToTerms());
             }
@@ -33,15 +33,15 @@ namespace ODESolvers.Functions
             }
 
                 
-                double[] i_res = new double[paramm.N];
+                double[] values = new double[solveContext.N];
                 // A matrix result gives its first N rows; a number is the one equation's value.
-                TNumber res = Computation.NumericCalculation(system, store);
-                if (!(res.obj is TMatrix))
-                    return new[] { res.obj.ToDouble() };
-                TMatrix arg1 = (TMatrix)res;
-                for (int j = 0; j < paramm.N; j++)
-                    i_res[j] = arg1.unit[j, 0].obj.ToDouble();
-                return i_res;
+                TNumber result = Computation.NumericCalculation(system, store);
+                if (!(result.obj is TMatrix))
+                    return new[] { result.obj.ToDouble() };
+                TMatrix matrix = (TMatrix)result;
+                for (int j = 0; j < solveContext.N; j++)
+                    values[j] = matrix.unit[j, 0].obj.ToDouble();
+                return values;
             
         }
 
