@@ -6,9 +6,7 @@ using SMath.Manager;
 using SMath.Controls;
 using SMath.Math;
 using SMath.Math.Numeric;
-using System.IO;
 using System.Drawing;
-using SM = System.Reflection;
 using ODESolvers.Functions;
 
 namespace ODESolvers
@@ -58,7 +56,7 @@ namespace ODESolvers
             // the border is not collected.
             rectangle.Inflate(-1, -1);
             Region region = new Region(rectangle);
-            List<RegionEvaluable> _equations = new List<RegionEvaluable>();
+            List<RegionEvaluable> equations = new List<RegionEvaluable>();
             while (enumerator.MoveNext())
             {
                 // Assumes every region of the parent is a RegionEvaluable; otherwise the cast
@@ -67,10 +65,10 @@ namespace ODESolvers
                 // Only the top-left corner is tested, so a region may extend past the block and
                 // still be collected.
                 if (region.IsVisible(r.Location))
-                    _equations.Add(r);
+                    equations.Add(r);
 
             }
-            return _equations.Select(r => Entry.Create(r.Terms)).ToList();
+            return equations.Select(r => Entry.Create(r.Terms)).ToList();
 
         }
 
@@ -84,19 +82,18 @@ namespace ODESolvers
             Entry varFuncs = func.Items[0];
 
             // For sys or mat, every item except the last two is taken as a function; for example,
-            // three functions give five items and isMat 3. A lone function counts as 1.
-            int isMat = (varFuncs.Text == (SMath.Manager.Functions.Sys) || varFuncs.Text == (SMath.Manager.Functions.Mat)) ? varFuncs.Items.Length - 2 : 1;
+            // three functions give five items and funcCount 3. A lone function counts as 1.
+            int funcCount = (varFuncs.Text == SMath.Manager.Functions.Sys || varFuncs.Text == SMath.Manager.Functions.Mat) ? varFuncs.Items.Length - 2 : 1;
 
-            if (isMat > 1)
+            if (funcCount > 1)
             {
-                var v = varFuncs.Items.Take(varFuncs.Items.Length - 2);
-                List<Entry> Funcs = v.ToList();
-                if(Funcs.Any(x => x.Type != TermType.Function))
-                    throw new Exception($"All elements must be functions: "+string.Join(",", Funcs.Select(x => $"{x}").ToArray()));
+                List<Entry> functions = varFuncs.Items.Take(varFuncs.Items.Length - 2).ToList();
+                if(functions.Any(x => x.Type != TermType.Function))
+                    throw new Exception($"All elements must be functions: "+string.Join(",", functions.Select(x => $"{x}").ToArray()));
 
                 // All functions must share their first argument, which is used below as the
                 // independent variable.
-                if(Funcs.Select(x => x.Items[0]).Distinct().Count() != 1)
+                if(functions.Select(x => x.Items[0]).Distinct().Count() != 1)
                     throw new Exception($"All functions must have the same argument");
 
 
@@ -111,7 +108,7 @@ namespace ODESolvers
             }
 
             List<Entry> funcs;
-            if (isMat != 1)
+            if (funcCount != 1)
                 funcs = varFuncs.Items.Take(varFuncs.Items.Length - 2).ToList();
             else
             {
@@ -125,16 +122,15 @@ namespace ODESolvers
             Entry arg = funcs[0].Items[0];
             // Argument 1 of odesolve is t1, where the solution ends; argument 2, when present, is the
             // step count and defaults to 1000.
-            Entry init = func.Items[1];
+            Entry end = func.Items[1];
 
-            Entry N_str = func.Items.Length > 2 ? func.Items[2] : new Entry("1000");
+            Entry steps = func.Items.Length > 2 ? func.Items[2] : new Entry("1000");
 
 
             // N is the number of unknown functions, not the step count.
             int N = funcs.Count;
 
             Term diff = new Term(SMath.Manager.Functions.Diff, TermType.Function, 2);
-            Term xy = new Term(SMath.Manager.Functions.Diff, TermType.Function, 3);
             // Each equation diff(f(t), t) = expr gives the derivative of f, and f(t0) = v its value at
             // t0, where the solution starts.
             Entry[] rates = new Entry[N], values = new Entry[N];
@@ -170,21 +166,19 @@ namespace ODESolvers
             {
                 Entry result = null;
                 solver.TryEvaluateExpression(new Entry(solver.Info.Text, TermType.Function,
-                    Column(values), start, init, N_str, derivatives), context, ref result);
+                    Column(values), start, end, steps, derivatives), context, ref result);
                 Computation.Preprocessing(new Entry(":", TermType.Operator, expr, result), context);
             }
 
             if (Fixed)
             {
-                var rk = new ODESolvers.Functions.rkfixed(5);
-                Solve(rk);
+                Solve(new rkfixed(5));
                 return;
             }
 
             if (Adaptive)
             {
-                var r = new ODESolvers.Functions.Rkadapt(5);
-                Solve(r);
+                Solve(new Rkadapt(5));
             }
         }
 
@@ -283,13 +277,13 @@ namespace ODESolvers
             System.Drawing.Drawing2D.SmoothingMode prev = graphic.SmoothingMode;
             graphic.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
             PointF initp = e.ClipRectangle.Location;
-            Pen b = Pens.Black;
+            Pen pen = Pens.Black;
 
             // Draws a left bracket: a vertical line of the canvas height with 5-pixel ticks at the
             // top and bottom.
-            graphic.DrawLine(b, initp, new PointF(initp.X, initp.Y + canv.Size.Height));
-            graphic.DrawLine(b, initp, new PointF(initp.X + 5, initp.Y));
-            graphic.DrawLine(b, new PointF(initp.X, initp.Y + canv.Bottom), new PointF(initp.X + 5, initp.Y + canv.Bottom));
+            graphic.DrawLine(pen, initp, new PointF(initp.X, initp.Y + canv.Size.Height));
+            graphic.DrawLine(pen, initp, new PointF(initp.X + 5, initp.Y));
+            graphic.DrawLine(pen, new PointF(initp.X, initp.Y + canv.Bottom), new PointF(initp.X + 5, initp.Y + canv.Bottom));
 
             base.OnPaint(e);
 
@@ -297,7 +291,7 @@ namespace ODESolvers
             // A 6 by 6 black square near the top-right corner marks the block as not evaluable.
             if (!Evaluable)
             {
-                float x = e.ClipRectangle.Left + (float)canv.Size.Width - 4f;
+                float x = e.ClipRectangle.Left + canv.Size.Width - 4f;
                 float y = e.ClipRectangle.Top;
                 graphic.FillRectangle (Brushes.Black, new RectangleF(new PointF(x, y), new Size(6, 6)));
             }
