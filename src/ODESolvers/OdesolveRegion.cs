@@ -37,7 +37,7 @@ namespace ODESolvers
                 {
                     // Choosing Fixed clears Adaptive, so a menu pick leaves exactly one method
                     // set.
-                    var r = ((Odesolve)args.CurrentRegion);
+                    var r = (Odesolve)args.CurrentRegion;
                     r.Fixed = true;
                     r.Adaptive = false;
                     args.MenuButton.Checked = r.Fixed;
@@ -46,11 +46,11 @@ namespace ODESolvers
             };
 
 
-            var AdaptiveRK = new MenuButton("Adaptive")
+            var adaptiveRK = new MenuButton("Adaptive")
             {
                 Action = (MenuButtonArgs args) =>
                 {
-                    var r = ((Odesolve)args.CurrentRegion);
+                    var r = (Odesolve)args.CurrentRegion;
                     // Choosing Adaptive clears Fixed, keeping the two choices exclusive.
                     r.Adaptive = true;
                     r.Fixed = false;
@@ -59,7 +59,7 @@ namespace ODESolvers
                 Checked = region.Adaptive
             };
 
-            return new MenuButton[] { fixedRK, AdaptiveRK };
+            return new MenuButton[] { fixedRK, adaptiveRK };
         }
 
 
