@@ -116,18 +116,17 @@ namespace ODESolvers.Functions
                 // backwards from it as xn-h, xn-h/2 and xn.
                 xn += h;
                 F = ODEBase.Functions(xn - h, Y, solveContext);
-                // Each coefficient is h times a slope; the lambda parameter x is unused and F is
-                // indexed by k.
-                double[] coeff1 = F.Select((x, k) => h * F[k]).ToArray();
+                // Each coefficient is h times a slope.
+                double[] coeff1 = F.Select(f => h * f).ToArray();
                 double[] temp1 = Y.Select((x, k) => x + coeff1[k] / 2).ToArray();
                 F = ODEBase.Functions(xn - h / 2, temp1, solveContext);
-                double[] coeff2 = F.Select((x, k) => h * F[k]).ToArray();
+                double[] coeff2 = F.Select(f => h * f).ToArray();
                 double[] temp2 = Y.Select((x, k) => x + coeff2[k] / 2).ToArray();
                 F = ODEBase.Functions(xn - h / 2, temp2, solveContext);
-                double[] coeff3 = F.Select((x, k) => h * F[k]).ToArray();
+                double[] coeff3 = F.Select(f => h * f).ToArray();
                 double[] temp3 = Y.Select((x, k) => x + coeff3[k]).ToArray();
                 F = ODEBase.Functions(xn, temp3, solveContext);
-                double[] coeff4 = F.Select((x, k) => h * F[k]).ToArray();
+                double[] coeff4 = F.Select(f => h * f).ToArray();
                 // Classic weighting 1,2,2,1 over 6 of the four slope increments.
                 Y = Y.Select((x, k) => x +
                 (1.0 / 6) * (coeff1[k] + 2 * (coeff2[k] + coeff3[k]) + coeff4[k])).ToArray();
